@@ -653,8 +653,8 @@ namespace LorreTro.CBT.Service
                 SaveModel(entity);
             }
 
-            // Returns false whether or not the value was stored.
-            return false;
+            // True when the file has an entity and the value was saved; false otherwise.
+            return entity != null;
         }
 
         internal static string GetMetadata(string pathVhd, string name)
