@@ -120,6 +120,7 @@ namespace LorreTro.CBT.Service
                 if (controller.Status == ServiceControllerStatus.Running)
                 {
                     controller.Stop();
+                    controller.WaitForStatus(ServiceControllerStatus.Stopped);
                 }
             }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -27,11 +28,11 @@ namespace LorreTro.CBT.Service
         static string _entitiesConfig = "entities.config";
 
         static object syncModel = new object();
-        static Dictionary<Guid, object> syncObjects = new Dictionary<Guid, object>();
-        static Dictionary<Guid, BinaryWriter> entityWriters = new Dictionary<Guid, BinaryWriter>();
+        static ConcurrentDictionary<Guid, object> syncObjects = new ConcurrentDictionary<Guid, object>();
+        static ConcurrentDictionary<Guid, BinaryWriter> entityWriters = new ConcurrentDictionary<Guid, BinaryWriter>();
         static List<FileEntity> files = null;
         static List<FileEntity> clusteredFiles = new List<FileEntity>();
-        static Dictionary<Guid, Guid> snapshot2FileEntity = new Dictionary<Guid, Guid>();
+        static ConcurrentDictionary<Guid, Guid> snapshot2FileEntity = new ConcurrentDictionary<Guid, Guid>();
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool MoveFileEx(string lpExistingFileName, string lpNewFileName, MoveFileFlags dwFlags);
@@ -95,6 +96,8 @@ namespace LorreTro.CBT.Service
             catch (Exception ex)
             {
                 ExceptionPolicy.HandleException(ex, "Default");
+
+                files = new List<FileEntity>();
             }
         }
 
@@ -146,7 +149,7 @@ namespace LorreTro.CBT.Service
                 writer = GetWriter(entity);
                 writer.Dispose();
 
-                entityWriters.Remove(entity.Id);
+                entityWriters.TryRemove(entity.Id, out writer);
 
                 // The open change log is closed and renamed to the new snapshot's id, so the
                 // records gathered since the last snapshot become that snapshot's file and the
@@ -167,7 +170,7 @@ namespace LorreTro.CBT.Service
 
             lock (syncModel)
             {
-                snapshot2FileEntity.Remove(snapshotId);
+                snapshot2FileEntity.TryRemove(snapshotId, out entityId);
 
                 var index = entity.Snapshots.FindIndex(p => p.Id == snapshotId);
                 if (index == -1)
@@ -222,7 +225,7 @@ namespace LorreTro.CBT.Service
                     var writer = GetWriter(entity);
                     writer.Dispose();
 
-                    entityWriters.Remove(entityId);
+                    entityWriters.TryRemove(entityId, out writer);
 
                     File.Delete(GetEntityFilePath(entity, entityId));
 
@@ -274,9 +277,10 @@ namespace LorreTro.CBT.Service
                 }
                 catch (Exception ex)
                 {
-                    // A snapshot file that cannot be opened is reported and skipped, so its
-                    // records are missing from the result rather than ending the call.
+                    // A snapshot file that cannot be opened is reported and ends the call, since
+                    // a result without its records would be incomplete.
                     ExceptionPolicy.HandleException(ex, "Default");
+                    throw;
                 }
             }
 
@@ -348,12 +352,12 @@ namespace LorreTro.CBT.Service
                 }
             }
 
-            var writer = GetWriter(fileEntity);
-
-            writer.Seek(0, SeekOrigin.End);
-
             lock (syncObjects[entityId])
             {
+                var writer = GetWriter(fileEntity);
+
+                writer.Seek(0, SeekOrigin.End);
+
                 writer.Write(offset);
                 writer.Write(length);
 
@@ -382,12 +386,12 @@ namespace LorreTro.CBT.Service
 
             Logger.Write(String.Format("WriteData for {0}, n = {1}", entityId, records.Count()));
 
-            var writer = GetWriter(fileEntity);
-
-            writer.Seek(0, SeekOrigin.End);
-
             lock (syncObjects[entityId])
             {
+                var writer = GetWriter(fileEntity);
+
+                writer.Seek(0, SeekOrigin.End);
+
                 uint fileIndex = uint.MaxValue;
 
                 foreach (var item in records)
@@ -510,7 +514,7 @@ namespace LorreTro.CBT.Service
 
                         clusteredFiles.AddRange(update);
 
-                        update.ForEach(p => syncObjects[p.Id] = new object());
+                        update.ForEach(p => syncObjects.TryAdd(p.Id, new object()));
 
                         update.ForEach(p => p.Snapshots.ForEach(q => snapshot2FileEntity[q.Id] = p.Id));
                     }

@@ -58,6 +58,29 @@ namespace LorreTro.CBT.Service.Tests
             Assert.Equal(new[] { Tuple.Create(0UL, 4096U) }, Disk.Regions(cbt.GetRecords(s2, s3)));
             Assert.Equal(3, cbt.GetRecords(s1, s3).Count());
             Assert.Empty(cbt.GetRecords(s3, s1));
+
+            // A snapshot file that cannot be opened fails the call instead of leaving its records out.
+            var entityId = cbt.GetAllEntities(path).Single(p => p.FilePath == path).Id;
+            File.Delete(Disk.InFolder("Storage", entityId.ToString(), s2 + ".dat"));
+            Assert.Throws<FileNotFoundException>(() => cbt.GetRecords(s1, s3));
+        }
+
+        [Fact]
+        public void ARecordReportedWhileASnapshotIsTaken_IsStored()
+        {
+            var path = Disk.Create(4096);
+            var cbt = new CBT();
+            cbt.DoSnapshot(path);
+            var record = new ChangeRecord { fileIndex = Engine.GetAllMonitoredFiles().Single(p => p.path == path).fileIndex, length = 1 };
+            var snapshots = 0;
+            var stored = true;
+            var driver = new Thread(() => { while (Volatile.Read(ref snapshots) < 1000) stored &= CBTHandler.Instance.ProcessChangeRecord(record); });
+            driver.Start();
+            for (; snapshots < 1000; Interlocked.Increment(ref snapshots))
+                cbt.DoSnapshot(path);
+            driver.Join();
+
+            Assert.True(stored);
         }
 
         [Fact]
@@ -112,6 +135,15 @@ namespace LorreTro.CBT.Service.Tests
         }
 
         [Fact]
+        public void AStartWithAnUnreadableConfig_TracksFilesAnew()
+        {
+            var run = AppDomain.CreateDomain("run with an unreadable config", null, AppDomain.CurrentDomain.SetupInformation);
+            run.DoCallBack(ServiceRun.StartWithAnUnreadableConfig);
+            Assert.NotEqual(Guid.Empty, (Guid)run.GetData("s1"));
+            AppDomain.Unload(run);
+        }
+
+        [Fact]
         public void AfterARestart_AWriteWhileStoppedIsInTheNextSnapshot_AndAFileWithoutEntityIsSwitchedOff()
         {
             var setup = AppDomain.CurrentDomain.SetupInformation;
@@ -148,6 +180,14 @@ namespace LorreTro.CBT.Service.Tests
             domain.SetData("path", path);
             domain.SetData("other", Disk.Create(4096));
             domain.SetData("s1", new CBT().DoSnapshot(path));
+            CBTHandler.Instance.Dispose();
+        }
+
+        public static void StartWithAnUnreadableConfig()
+        {
+            Directory.CreateDirectory(Disk.InFolder("Storage"));
+            File.WriteAllText(Disk.InFolder("Storage", "entities.config"), "not xml");
+            AppDomain.CurrentDomain.SetData("s1", new CBT().DoSnapshot(Disk.Create(4096)));
             CBTHandler.Instance.Dispose();
         }
 
