@@ -86,8 +86,7 @@ namespace LorreTro.CBT.Service
                 // storage until none remain.
                 foreach (var kvp in id2FileIndex)
                 {
-                    WaitCallback worker = null;
-                    worker = (o) =>
+                    WaitCallback worker = (o) =>
                     {
                         var fileIndexItem = (KeyValuePair<Guid, uint>)o;
                         try
@@ -100,8 +99,7 @@ namespace LorreTro.CBT.Service
                                 if (records.Count <= 0)
                                     break;
 
-                                var f = kvp;
-                                Storage.WriteData(f.Key, records, true);
+                                Storage.WriteData(fileIndexItem.Key, records, true);
                             }
                         }
                         catch (Exception x)
