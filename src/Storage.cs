@@ -64,17 +64,17 @@ namespace LorreTro.CBT.Service
                     files = _xsEntities.Deserialize(file) as List<FileEntity>;
                 }
 
-                foreach (var item in files)
+                foreach (var entity in files)
                 {
-                    syncObjects[item.Id] = new object();
+                    syncObjects[entity.Id] = new object();
 
-                    if (item.Snapshots != null)
+                    if (entity.Snapshots != null)
                     {
-                        foreach (var item2 in item.Snapshots)
+                        foreach (var snapshot in entity.Snapshots)
                         {
-                            if (!item2.isDeleted)
+                            if (!snapshot.isDeleted)
                             {
-                                snapshot2FileEntity[item2.Id] = item.Id;
+                                snapshot2FileEntity[snapshot.Id] = entity.Id;
                             }
                         }
                     }
